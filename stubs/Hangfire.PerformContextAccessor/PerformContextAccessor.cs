@@ -1,4 +1,4 @@
-// Stand-in for the Hangfire.PerformContextAccessor package, which is not served here: a server filter
+// Stand-in for the Hangfire.PerformContextAccessor package, which is not on NuGet: a server filter
 // that keeps the PerformContext of the job being performed where that job's own code can read it.
 using System.Threading;
 using Hangfire.Server;
